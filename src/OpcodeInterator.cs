@@ -142,7 +142,7 @@ namespace torneTec.EIF.Tools.Opcode
                 if ((2 == ((uint)WalkerFlags & (uint)OpcodeWalkerFlags.ProcessTrueCondition)))
                     iObjectOpcodesPostProcess.Insert(0, iOjbectConditional);
                 if ((4 == ((uint)WalkerFlags & (uint)OpcodeWalkerFlags.ProcessFalseCondition)))
-                    iObjectOpcodesPrepreocess.Insert(0, iOjbectNext);
+                    iObjectOpcodesPostProcess.Insert(0, iOjbectNext);
                 return SetNextInstruction(null);
             }
             else

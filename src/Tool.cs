@@ -236,13 +236,15 @@ namespace torneTec.EIF.Tools.Opcode
                         uAddress = this.iDatAddress.GetValue(iTrue);
 
                         // The true path reached an address already on the false path, so that
-                        // opcode is where the paths join. Unlike the false-side case, this does
-                        // not restart the walk; the false path still takes its step in this round.
+                        // opcode is where the paths join. Like the false-side case, this records
+                        // the join and restarts the walk so both lists are rebuilt up to it.
                         if (dictFalse.ContainsKey(uAddress))
                         {
                             flags = flags | ConditionalFlags.OpcodeAvailTrue | ConditionalFlags.OpcodeAvailFalse;
                             ContinuePoints.Add(iTrue);
                             iTrue = null;
+                            bRecursive = true;
+                            break;
                         }
                         else
                         {
