@@ -5,9 +5,6 @@ namespace torneTec.EIF.Tools.Base
 
     public class Tool
     {
-        public readonly Access Access;
-        public readonly IDataAccessor<ulong> iDatAddress;
-
         /// <summary>
         /// Orders data objects by their "Address" value.
         /// </summary>
@@ -15,11 +12,9 @@ namespace torneTec.EIF.Tools.Base
 
         public Tool(Container Handle, Container Flags)
         {
-            this.Access = Handle.Get<Access>();
+            IDataAccessor<ulong> iDatAddress = Handle.Get<IDataAccessor<ulong>>("Address") ?? Handle.Get<Access>().DataAspect.GetDataAccessor<ulong>("Address");
 
-            this.iDatAddress = Handle.Get<IDataAccessor<ulong>>("Address") ?? this.Access.DataAspect.GetDataAccessor<ulong>("Address");
-
-            this.iComparerAddressable = Comparer<IObjectBase>.Create((x, y) => this.iDatAddress.GetValue(x).CompareTo(this.iDatAddress.GetValue(y)));
+            this.iComparerAddressable = Comparer<IObjectBase>.Create((x, y) => iDatAddress.GetValue(x).CompareTo(iDatAddress.GetValue(y)));
         }
     }
 }
