@@ -40,10 +40,10 @@ namespace torneTec.EIF.Tools.Opcode
         internal IObjectBase iObjectPreprocessContinue;
         #endregion
         #region Walker containers
-        internal List<IObjectBase> iObjectOpcodesPrepreocess = new List<IObjectBase>();
+        internal List<IObjectBase> iObjectOpcodesPreprocess = new List<IObjectBase>();
         internal List<IObjectBase> iObjectOpcodesProcessed = new List<IObjectBase>();
         internal List<IObjectBase> iObjectOpcodesPostProcess = new List<IObjectBase>();
-        internal List<IObjectBase> iObjectOpcodesBreakpionts = new List<IObjectBase>();
+        internal List<IObjectBase> iObjectOpcodesBreakpoints = new List<IObjectBase>();
         #endregion
 
         public OpcodeInterator(Container Handle, IObjectBase iObjectOpcodeFirst, OpcodeWalkerFlags WalkerFlags, Container Flags)
@@ -71,7 +71,7 @@ namespace torneTec.EIF.Tools.Opcode
 
         private bool SetNextInstruction(IObjectBase nextInstruction)
         {
-            if (nextInstruction != null && !iObjectOpcodesProcessed.Contains(nextInstruction) && !iObjectOpcodesBreakpionts.Contains(nextInstruction))
+            if (nextInstruction != null && !iObjectOpcodesProcessed.Contains(nextInstruction) && !iObjectOpcodesBreakpoints.Contains(nextInstruction))
             {
                 iObjectOpcodesProcessed.Add(nextInstruction);
                 iObjectOpcodeCurrent = nextInstruction;
@@ -100,49 +100,47 @@ namespace torneTec.EIF.Tools.Opcode
                 ResetFlag = false;
             }
 
-            IObjectBase iObjectNextInstruction = iObjectOpcodeCurrent;
-
-            var iOjbectEnumerator = iRelOpcode2Opcode.Children(iObjectNextInstruction).GetEnumerator();
-            if (!iOjbectEnumerator.MoveNext())
+            var iObjectEnumerator = iRelOpcode2Opcode.Children(iObjectOpcodeCurrent).GetEnumerator();
+            if (!iObjectEnumerator.MoveNext())
                 return SetNextInstruction(null);
-            IObjectBase iOjbectNext = iOjbectEnumerator.Current;
+            IObjectBase iObjectNext = iObjectEnumerator.Current;
 
-            if (!iOjbectEnumerator.MoveNext())
-                return SetNextInstruction(iOjbectNext);
-            IObjectBase iOjbectConditional = iOjbectEnumerator.Current;
+            if (!iObjectEnumerator.MoveNext())
+                return SetNextInstruction(iObjectNext);
+            IObjectBase iObjectConditional = iObjectEnumerator.Current;
 
             Flags Flags = (Flags)iDatFlags.GetValue(iObjectOpcodeCurrent);
             if ((Flags & Flags.SubCall) != 0)
             {
-                if ((1 == ((uint)WalkerFlags & (uint)OpcodeWalkerFlags.ProcessFunctions)))
+                if ((WalkerFlags & OpcodeWalkerFlags.ProcessFunctions) != 0)
                 {
-                    iObjectOpcodesPostProcess.Insert(0, iOjbectConditional);
-                    return SetNextInstruction(iOjbectNext);
+                    iObjectOpcodesPostProcess.Insert(0, iObjectConditional);
+                    return SetNextInstruction(iObjectNext);
                 }
                 else
                 {
-                    return SetNextInstruction(iOjbectConditional);
+                    return SetNextInstruction(iObjectConditional);
                 }
             }
             else if ((Flags & Flags.Conditional) != 0)
             {
                 List<IObjectBase> OpcodesPostProcess = new List<IObjectBase>();
-                List<IObjectBase> OpcodesBreakpionts = new List<IObjectBase>();
+                List<IObjectBase> OpcodesBreakpoints = new List<IObjectBase>();
                 Tool.ConditionalFlags resultFlags;
-                var Breakpionts = OpcodeTool.GetNextOpcodeConditional
+                var Breakpoints = OpcodeTool.GetNextOpcodeConditional
                     ( iObjectOpcodeCurrent
-                    , iOjbectConditional
-                    , iOjbectNext
-                    , new List<IObjectBase>(), OpcodesPostProcess, OpcodesBreakpionts
+                    , iObjectConditional
+                    , iObjectNext
+                    , new List<IObjectBase>(), OpcodesPostProcess, OpcodesBreakpoints
                     , out resultFlags );
 
-                iObjectOpcodesBreakpionts.InsertRange(0, Breakpionts);
-                iObjectOpcodesPostProcess.InsertRange(0, Breakpionts);
+                iObjectOpcodesBreakpoints.InsertRange(0, Breakpoints);
+                iObjectOpcodesPostProcess.InsertRange(0, Breakpoints);
 
-                if ((2 == ((uint)WalkerFlags & (uint)OpcodeWalkerFlags.ProcessTrueCondition)))
-                    iObjectOpcodesPostProcess.Insert(0, iOjbectConditional);
-                if ((4 == ((uint)WalkerFlags & (uint)OpcodeWalkerFlags.ProcessFalseCondition)))
-                    iObjectOpcodesPostProcess.Insert(0, iOjbectNext);
+                if ((WalkerFlags & OpcodeWalkerFlags.ProcessTrueCondition) != 0)
+                    iObjectOpcodesPostProcess.Insert(0, iObjectConditional);
+                if ((WalkerFlags & OpcodeWalkerFlags.ProcessFalseCondition) != 0)
+                    iObjectOpcodesPostProcess.Insert(0, iObjectNext);
                 return SetNextInstruction(null);
             }
             else
@@ -155,10 +153,10 @@ namespace torneTec.EIF.Tools.Opcode
         public void ResetPerform()
         {
             this.iObjectOpcodeCurrent = this.iObjectOpcodeFirst;
-            this.iObjectOpcodesPrepreocess = new List<IObjectBase>();
+            this.iObjectOpcodesPreprocess = new List<IObjectBase>();
             this.iObjectOpcodesProcessed = new List<IObjectBase>();
             this.iObjectOpcodesPostProcess = new List<IObjectBase>();
-            this.iObjectOpcodesBreakpionts = new List<IObjectBase>();
+            this.iObjectOpcodesBreakpoints = new List<IObjectBase>();
         }
 
         object System.Collections.IEnumerator.Current
