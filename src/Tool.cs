@@ -187,8 +187,8 @@ namespace torneTec.EIF.Tools.Opcode
         /// </summary>
         public List<IObjectBase> GetNextOpcodeConditional(IObjectBase iObjectOpcode, IObjectBase iObjectOpcodeTrue, IObjectBase iObjectOpcodeFalse, List<IObjectBase> ContinuePoints, List<IObjectBase> iObjectOpcodesTrue, List<IObjectBase> iObjectOpcodesFalse, out ConditionalFlags flags)
         {
-            List<IObjectBase> retVoid = new List<IObjectBase>();
-            List<IObjectBase> retVoid2 = new List<IObjectBase>();
+            List<IObjectBase> listParkedTrue = new List<IObjectBase>();
+            List<IObjectBase> listParkedFalse = new List<IObjectBase>();
             IObjectBase iOpcodeT, iOpcodeF, iOpcodeTT;
             IObjectBase iFalse = iObjectOpcodeFalse;
             IObjectBase iTrue = iObjectOpcodeTrue;
@@ -310,15 +310,15 @@ namespace torneTec.EIF.Tools.Opcode
                 {
                     torneTec.EIF.Dataobject.Definitions.Opcode.Flags flagsT = (torneTec.EIF.Dataobject.Definitions.Opcode.Flags)this.iDatFlags.GetValue(iTrue);
 
-                    // When flag bit 0x4000 is set on the current opcode, the second child is put
-                    // aside in retVoid and the path follows the first child. A parked opcode is
+                    // When the SubCall flag is set on the current opcode, the second child is put
+                    // aside in listParkedTrue and the path follows the first child. A parked opcode is
                     // resumed only once this path runs dry. Opcodes already visited on this path,
                     // or already parked, are not parked again.
-                    if (0 < ((uint)flagsT & 0x4000))
+                    if ((flagsT & torneTec.EIF.Dataobject.Definitions.Opcode.Flags.SubCall) != 0)
                     {
-                        if (!dictTrue.ContainsKey(this.iDatAddress.GetValue(iOpcodeT)) && !retVoid.Contains(iOpcodeT))
+                        if (!dictTrue.ContainsKey(this.iDatAddress.GetValue(iOpcodeT)) && !listParkedTrue.Contains(iOpcodeT))
                         {
-                            retVoid.Add(iOpcodeT);
+                            listParkedTrue.Add(iOpcodeT);
                         }
 
                         iTrue = iOpcodeTT;
@@ -337,11 +337,11 @@ namespace torneTec.EIF.Tools.Opcode
                 {
                     torneTec.EIF.Dataobject.Definitions.Opcode.Flags flagsF = (torneTec.EIF.Dataobject.Definitions.Opcode.Flags)this.iDatFlags.GetValue(iFalse);
 
-                    if (0 < ((uint)flagsF & 0x4000))
+                    if ((flagsF & torneTec.EIF.Dataobject.Definitions.Opcode.Flags.SubCall) != 0)
                     {
-                        if (!dictFalse.ContainsKey(this.iDatAddress.GetValue(iOpcodeF)) && !retVoid2.Contains(iOpcodeF))
+                        if (!dictFalse.ContainsKey(this.iDatAddress.GetValue(iOpcodeF)) && !listParkedFalse.Contains(iOpcodeF))
                         {
-                            retVoid2.Add(iOpcodeF);
+                            listParkedFalse.Add(iOpcodeF);
                         }
 
                         iFalse = iOpcodeFF;
@@ -373,18 +373,18 @@ namespace torneTec.EIF.Tools.Opcode
                     IObjectBase retFirst = null;
                     iTrue = null;
 
-                    // The loop runs over a copy because it removes entries from retVoid.
-                    foreach (IObjectBase iOpcodeTmp in new List<IObjectBase>(retVoid))
+                    // The loop runs over a copy because it removes entries from listParkedTrue.
+                    foreach (IObjectBase iOpcodeTmp in new List<IObjectBase>(listParkedTrue))
                     {
                         if (dictTrue.ContainsKey(this.iDatAddress.GetValue(iOpcodeTmp)))
                         {
-                            retVoid.Remove(iOpcodeTmp);
+                            listParkedTrue.Remove(iOpcodeTmp);
                             continue;
                         }
 
                         if (!dictFalse.ContainsKey(this.iDatAddress.GetValue(iOpcodeTmp)))
                         {
-                            retVoid.Remove(iOpcodeTmp);
+                            listParkedTrue.Remove(iOpcodeTmp);
                             iTrue = iOpcodeTmp;
                             break;
                         }
@@ -406,17 +406,17 @@ namespace torneTec.EIF.Tools.Opcode
                     IObjectBase retFirst = null;
                     iFalse = null;
 
-                    foreach (IObjectBase iOpcodeTmp in new List<IObjectBase>(retVoid2))
+                    foreach (IObjectBase iOpcodeTmp in new List<IObjectBase>(listParkedFalse))
                     {
                         if (dictFalse.ContainsKey(this.iDatAddress.GetValue(iOpcodeTmp)))
                         {
-                            retVoid2.Remove(iOpcodeTmp);
+                            listParkedFalse.Remove(iOpcodeTmp);
                             continue;
                         }
 
                         if (!dictTrue.ContainsKey(this.iDatAddress.GetValue(iOpcodeTmp)))
                         {
-                            retVoid2.Remove(iOpcodeTmp);
+                            listParkedFalse.Remove(iOpcodeTmp);
                             iFalse = iOpcodeTmp;
                             break;
                         }
@@ -478,7 +478,7 @@ namespace torneTec.EIF.Tools.Opcode
         {
             while (iObejctOpcode != null)
             {
-                List<IObjectBase> listParents;
+                List<IObjectBase> listChildren;
 
                 if (RetValue.Contains(iObejctOpcode))
                 {
@@ -487,28 +487,28 @@ namespace torneTec.EIF.Tools.Opcode
 
                 RetValue.Add(iObejctOpcode);
 
-                listParents = new List<IObjectBase>(iRelOpcode2Opcode.Children(iObejctOpcode));
+                listChildren = new List<IObjectBase>(iRelOpcode2Opcode.Children(iObejctOpcode));
 
-                if (listParents.Count == 0)
+                if (listChildren.Count == 0)
                 {
                     return;
                 }
-                else if (1 == listParents.Count)
+                else if (1 == listChildren.Count)
                 {
-                    iObejctOpcode = listParents[0];
+                    iObejctOpcode = listChildren[0];
                 }
                 else if (0x1000 == (this.iDatFlags.GetValue(iObejctOpcode) & 0x1000))
                 {
-                    iObejctOpcode = listParents[1];
+                    iObejctOpcode = listChildren[1];
                 }
                 else
                 {
                     // With several children and bit 0x1000 clear, every child is explored
                     // recursively. RetValue is shared, so later children skip what earlier ones
                     // already added.
-                    foreach (IObjectBase iObejctOpcode2 in listParents)
+                    foreach (IObjectBase iObjectOpcodeChild in listChildren)
                     {
-                        GetRelatedOpcodes(iObejctOpcode2, RetValue);
+                        GetRelatedOpcodes(iObjectOpcodeChild, RetValue);
                     }
                     return;
                 }
@@ -523,7 +523,7 @@ namespace torneTec.EIF.Tools.Opcode
         /// </summary>
         private IObjectBase GetMoveableOpcodes(IObjectBase iObjectOpcode, IObjectBase IObjectOpcodeEnd, List<IObjectBase> OpcodeList)
         {
-            System.Collections.Generic.IEnumerator<IObjectBase> objects = new OpcodeInterator(Handle, iObjectOpcode, OpcodeInterator.OpcodeWalkerFlags.ProcessConditions, Flags);
+            IEnumerator<IObjectBase> objects = new OpcodeInterator(Handle, iObjectOpcode, OpcodeInterator.OpcodeWalkerFlags.ProcessConditions, Flags);
 
             objects.Reset();
 
